@@ -1,0 +1,169 @@
+using Torritix.Services.PHome.Log;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+
+namespace DownloadManager
+{
+    /// <summary>
+    /// Downloads one URL to one file, requesting consecutive byte ranges of segmentSize and writing
+    /// them in order to the same stream.
+    /// </summary>
+    public class DownloadManager
+    {
+        private static Logger log = Logger.GetInstance();
+        private static readonly object stopLock = new object();
+        private long segmentSize = (1024 * 1024);
+        private List<Segment> _segments;
+        private DownLoader _downLoader;
+        private long startPosition;
+        private long endPosition;
+        public delegate void Notify(int pecentage);
+        public event Notify Progress;
+        private bool stop;
+
+        private bool stopDownload
+		{
+			get
+			{
+                lock (stopLock)
+                {
+                    return stop;
+                }
+            }
+
+            set
+			{
+                lock (stopLock)
+                {
+                    stop = value;
+                }
+            }
+        }
+
+        public WebExceptionStatus DownLoad(string url, string outputFile)
+        {
+            WebExceptionStatus state = WebExceptionStatus.Success;
+            try
+            {
+                log.LogEvent(typeof(DownloadManager).Name, LogLevel.Information, "Starting Download of : " + url);
+                _downLoader = new DownLoader(url, outputFile);
+
+                DetermineSegment();
+                int i = 1;
+                // Progress step per segment; with 3 segments each adds 33.33, and Math.Ceiling
+                // makes the last report exactly 100.
+                double increment = 100.0 /_segments.Count;
+                foreach (var s in _segments)
+                {
+                    log.LogEvent(typeof(DownloadManager).Name, LogLevel.Debug, "Downloading segment : " + Convert.ToString(i));
+                    // Checked before each segment so a stop requested between segments skips the
+                    // remaining ranges without another request.
+                    if (stopDownload)
+                    {
+                        log.LogEvent(typeof(DownloadManager).Name, LogLevel.Information, "Stopping Download.....");
+                        break;
+                    }
+
+                    _downLoader.DownloadStream(s);
+                    // A failed segment ends the loop so later ranges are never appended after a
+                    // gap in the file.
+                    if (s.State != WebExceptionStatus.Success)
+                    {
+                        state = s.State;
+                        break;
+                    }
+
+                    if(Progress != null)
+					{
+                        Progress((int)Math.Ceiling(i * increment));
+                    }
+                    i++;
+                }
+            }
+
+            catch (Exception ex)
+            {
+                if(ex is WebException)
+                {
+                    var wx = ex as WebException;
+                    var resp = (HttpWebResponse)wx.Response;
+                    if (resp != null && resp.StatusCode == HttpStatusCode.NotFound)
+                    {
+                        log.LogEvent(typeof(DownloadManager).Name, LogLevel.Error, "File requested by URL : " + url + " cannot be found");
+                    }
+                    else
+                    {
+                        log.LogEvent(typeof(DownloadManager).Name, LogLevel.Error, "Some error occured while downloading file : " + ex.Message);
+                    }
+                }
+                else
+                {
+                    log.LogEvent(typeof(DownloadManager).Name, LogLevel.Error, "Some error occured while downloading file : " + ex.Message);
+                }
+                // Any exception, including a 404 from the initial request in the DownLoader
+                // constructor, is reported to the caller as UnknownError.
+                state = WebExceptionStatus.UnknownError;
+            }
+            finally
+            {
+                // Null when the constructor threw, because the assignment never completed.
+                if (_downLoader != null)
+                    _downLoader.Dispose();
+            }
+
+            return state;
+        }
+
+        public void StopDownload()
+        {
+            stopDownload = true;
+            // Also sets the DownLoader flag so a segment already streaming stops inside its read
+            // loop, not only at the next segment.
+            _downLoader.Stop = true;
+        }
+
+        private void DetermineSegment()
+        {
+            log.LogEvent(typeof(DownloadManager).Name, LogLevel.Debug, "Content length :" + _downLoader.ContentLength + "bytes");
+
+            log.LogEvent(typeof(DownloadManager).Name, LogLevel.Debug, "Determining the number of segment...");
+            // HTTP ranges are inclusive, so with a 2,500,000 byte body this gives 2 full segments
+            // and a 451,424 byte remainder.
+            long div = (_downLoader.ContentLength / segmentSize);
+            long remainder = (_downLoader.ContentLength % segmentSize);
+            endPosition = segmentSize;
+
+            _segments = new List<Segment>();
+            // Without Accept-Ranges support the whole body is requested as one range from 0 to
+            // ContentLength.
+            if (!_downLoader.IsChunkDownloadSupported)
+            {
+                log.LogEvent(typeof(DownloadManager).Name, LogLevel.Debug, "Chunk download not supported");
+                div = 1;
+                remainder = 0;
+                endPosition = _downLoader.ContentLength;
+            }
+
+            for (long i = 0; i < div; i++)
+            {
+                var seg = new Segment { StartPosition = startPosition, EndPosition = endPosition };
+                _segments.Add(seg);
+                // Next range starts one past the inclusive end of the previous one.
+                startPosition = endPosition + 1;
+                endPosition += segmentSize;
+            }
+
+            if (remainder > 0)
+            {
+                // For the 2,500,000 example this covers 2097152 to 2548576, and the server clamps
+                // the end to the body length.
+                var seg = new Segment { StartPosition = startPosition, EndPosition = (startPosition + remainder) };
+                _segments.Add(seg);
+            }
+
+            log.LogEvent(typeof(DownloadManager).Name, LogLevel.Debug, "Number of segment : " + Convert.ToString(_segments.Count));
+        }
+    }
+}
