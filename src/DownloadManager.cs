@@ -52,9 +52,8 @@ namespace DownloadManager
 
                 DetermineSegment();
                 int i = 1;
-                // Progress step per segment; with 3 segments each adds 33.33, and Math.Ceiling
-                // makes the last report exactly 100.
-                double increment = 100.0 /_segments.Count;
+                // Progress per segment, rounded up; dividing by the count last makes the last report
+                // exactly 100 and none above it.
                 foreach (var s in _segments)
                 {
                     log.LogEvent(typeof(DownloadManager).Name, LogLevel.Debug, "Downloading segment : " + Convert.ToString(i));
@@ -77,7 +76,7 @@ namespace DownloadManager
 
                     if(Progress != null)
 					{
-                        Progress((int)Math.Ceiling(i * increment));
+                        Progress((int)Math.Ceiling(i * 100.0 / _segments.Count));
                     }
                     i++;
                 }
@@ -130,10 +129,11 @@ namespace DownloadManager
 
             log.LogEvent(typeof(DownloadManager).Name, LogLevel.Debug, "Determining the number of segment...");
             // HTTP ranges are inclusive, so with a 2,500,000 byte body this gives 2 full segments
-            // and a 451,424 byte remainder.
+            // and a 402,848 byte remainder.
             long div = (_downLoader.ContentLength / segmentSize);
             long remainder = (_downLoader.ContentLength % segmentSize);
-            endPosition = segmentSize;
+            startPosition = 0;
+            endPosition = segmentSize - 1;
 
             _segments = new List<Segment>();
             // Without Accept-Ranges support the whole body is requested as one range from 0 to
@@ -157,7 +157,7 @@ namespace DownloadManager
 
             if (remainder > 0)
             {
-                // For the 2,500,000 example this covers 2097152 to 2548576, and the server clamps
+                // For the 2,500,000 example this covers 2097152 to 2500000, and the server clamps
                 // the end to the body length.
                 var seg = new Segment { StartPosition = startPosition, EndPosition = (startPosition + remainder) };
                 _segments.Add(seg);
