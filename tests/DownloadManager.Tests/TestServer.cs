@@ -29,9 +29,10 @@ namespace DownloadManager.Tests
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            var prefix = "http://127.0.0.1:" + port + "/";
+            listener.Prefixes.Add(prefix);
             listener.Start();
-            Url = "http://127.0.0.1:" + port + "/file";
+            Url = prefix + "file";
             Task.Run(Serve);
         }
 
