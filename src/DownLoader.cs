@@ -65,7 +65,16 @@ namespace DownloadManager
             fileStream = new System.IO.FileStream(outputFile, System.IO.FileMode.Create);
             this.url = url;
             req = (HttpWebRequest)WebRequest.Create(url);
-            res = (HttpWebResponse)req.GetResponse();
+            try
+            {
+                res = (HttpWebResponse)req.GetResponse();
+            }
+            catch
+            {
+                // The caller never gets this instance to dispose, so the file is closed here.
+                fileStream.Close();
+                throw;
+            }
         }
 
         internal void DownloadStream(Segment segment)
@@ -82,13 +91,12 @@ namespace DownloadManager
                 // response stays open while segments are requested.
                 seg_req.ServicePoint.ConnectionLimit = 5;
                 seg_req.AddRange(segment.StartPosition, segment.EndPosition);
-                var seg_res = (HttpWebResponse)seg_req.GetResponse();
+                using var seg_res = (HttpWebResponse)seg_req.GetResponse();
                 segment.SegmentStream = seg_res.GetResponseStream();
                 WriteToFile(segment);
                 // Set only after the whole stream has been written, so a stop in WriteToFile still
                 // marks the segment Success.
                 segment.State = WebExceptionStatus.Success;
-                seg_res.Close();
             }
             catch (WebException wx)
             {

@@ -45,6 +45,7 @@ namespace DownloadManager
         public WebExceptionStatus DownLoad(string url, string outputFile)
         {
             WebExceptionStatus state = WebExceptionStatus.Success;
+            stopDownload = false;
             try
             {
                 log.LogEvent(typeof(DownloadManager).Name, LogLevel.Information, "Starting Download of : " + url);
@@ -119,8 +120,10 @@ namespace DownloadManager
         {
             stopDownload = true;
             // Also sets the DownLoader flag so a segment already streaming stops inside its read
-            // loop, not only at the next segment.
-            _downLoader.Stop = true;
+            // loop, not only at the next segment. While DownLoad is still making the first
+            // DownLoader, the flag above alone stops it before its first segment.
+            if (_downLoader != null)
+                _downLoader.Stop = true;
         }
 
         private void DetermineSegment()
@@ -136,14 +139,14 @@ namespace DownloadManager
             endPosition = segmentSize - 1;
 
             _segments = new List<Segment>();
-            // Without Accept-Ranges support the whole body is requested as one range from 0 to
-            // ContentLength.
-            if (!_downLoader.IsChunkDownloadSupported)
+            // Without Accept-Ranges support, or without a length (-1, as with a chunked response),
+            // the whole body is requested as one range from 0 to ContentLength, or to the end.
+            if (!_downLoader.IsChunkDownloadSupported || _downLoader.ContentLength < 0)
             {
                 log.LogEvent(typeof(DownloadManager).Name, LogLevel.Debug, "Chunk download not supported");
                 div = 1;
                 remainder = 0;
-                endPosition = _downLoader.ContentLength;
+                endPosition = _downLoader.ContentLength < 0 ? long.MaxValue : _downLoader.ContentLength;
             }
 
             for (long i = 0; i < div; i++)

@@ -42,6 +42,12 @@ namespace DownloadManager.Tests
             }
             Assert.Equal(second, File.ReadAllBytes(file));
             Assert.Equal(new[] { 10, 19, 28, 37, 46, 55, 64, 73, 82, 91, 100 }, reports);
+
+            using (var server = new TestServer(first, true) { Chunked = true })
+            {
+                Assert.Equal(WebExceptionStatus.Success, manager.DownLoad(server.Url, file));
+            }
+            Assert.Equal(first, File.ReadAllBytes(file));
         }
 
         [Fact]
@@ -61,27 +67,36 @@ namespace DownloadManager.Tests
         }
 
         [Fact]
-        public void StopFromProgressRequestsNoFurtherSegment()
+        public void StopFromProgressRequestsNoFurtherSegmentAndTheNextDownloadRunsWhole()
         {
             var body = Body(2500000);
             var manager = new DownloadManager();
-            manager.Progress += percentage => manager.StopDownload();
+            manager.StopDownload();
+            DownloadManager.Notify stop = percentage => manager.StopDownload();
+            manager.Progress += stop;
             var file = Path.GetTempFileName();
             using (var server = new TestServer(body, true))
             {
                 manager.DownLoad(server.Url, file);
                 Assert.Equal(1, server.RangedRequests);
+                Assert.Equal(body[..MiB], File.ReadAllBytes(file));
+
+                manager.Progress -= stop;
+                Assert.Equal(WebExceptionStatus.Success, manager.DownLoad(server.Url, file));
             }
-            Assert.Equal(body[..MiB], File.ReadAllBytes(file));
+            Assert.Equal(body, File.ReadAllBytes(file));
         }
 
         [Fact]
         public void FailuresReturnTheirStatusAndRequestNoLaterSegment()
         {
             var manager = new DownloadManager();
+            var file = Path.GetTempFileName();
             using (var server = new TestServer(Body(2500000), true) { FailRangedRequest = 2 })
             {
-                Assert.Equal(WebExceptionStatus.UnknownError, manager.DownLoad(server.Url + ".missing", Path.GetTempFileName()));
+                Assert.Equal(WebExceptionStatus.UnknownError, manager.DownLoad(server.Url + ".missing", file));
+                // Throws while the failed download still holds the output file open.
+                File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
                 Assert.Equal(WebExceptionStatus.ProtocolError, manager.DownLoad(server.Url, Path.GetTempFileName()));
                 Assert.Equal(2, server.RangedRequests);
             }

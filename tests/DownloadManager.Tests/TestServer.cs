@@ -8,7 +8,8 @@ namespace DownloadManager.Tests
 {
     /// <summary>
     /// Serves one body at Url on 127.0.0.1, with or without byte range support, and 404 elsewhere.
-    /// Counts the ranged requests and answers 500 to the one numbered FailRangedRequest.
+    /// Counts the ranged requests and answers 500 to the one numbered FailRangedRequest. Chunked
+    /// sends bodies without a length.
     /// </summary>
     internal class TestServer : IDisposable
     {
@@ -19,6 +20,7 @@ namespace DownloadManager.Tests
 
         public string Url { get; private set; }
         public int FailRangedRequest { get; set; }
+        public bool Chunked { get; set; }
         public int RangedRequests { get { return Volatile.Read(ref rangedRequests); } }
 
         public TestServer(byte[] body, bool ranges)
@@ -77,7 +79,10 @@ namespace DownloadManager.Tests
             {
                 if (response.StatusCode == 200 || response.StatusCode == 206)
                 {
-                    response.ContentLength64 = end - start + 1;
+                    if (Chunked)
+                        response.SendChunked = true;
+                    else
+                        response.ContentLength64 = end - start + 1;
                     response.OutputStream.Write(body, (int)start, (int)(end - start + 1));
                 }
                 response.Close();
