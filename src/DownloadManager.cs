@@ -85,9 +85,8 @@ namespace DownloadManager
 
             catch (Exception ex)
             {
-                if(ex is WebException)
+                if (ex is WebException wx)
                 {
-                    var wx = ex as WebException;
                     var resp = (HttpWebResponse)wx.Response;
                     if (resp != null && resp.StatusCode == HttpStatusCode.NotFound)
                     {
