@@ -43,12 +43,7 @@ namespace DownloadManager
             {
                 // Only the exact value "bytes" counts; an absent header or "none" disables ranged
                 // download.
-                var acceptRangeHeader = Convert.ToString(res.Headers["Accept-Ranges"]);
-
-                if (acceptRangeHeader != "bytes")
-                    return false;
-
-                return true;
+                return res.Headers["Accept-Ranges"] == "bytes";
             }
         }
 
@@ -100,7 +95,7 @@ namespace DownloadManager
             }
             catch (WebException wx)
             {
-                log.LogEvent(typeof(DownloadManager).Name, LogLevel.Error, string.Format("DownLoad not successfull. Status: {0} Message: {1}", wx.Status.ToString(), wx.Message));
+                log.LogEvent(typeof(DownloadManager).Name, LogLevel.Error, string.Format("DownLoad not successfull. Status: {0} Message: {1}", wx.Status, wx.Message));
                 segment.State = wx.Status;
                 // Only timeouts are retried; other web errors leave the failing status for
                 // DownloadManager to stop on.

@@ -57,7 +57,7 @@ namespace DownloadManager
                 // exactly 100 and none above it.
                 foreach (var s in _segments)
                 {
-                    log.LogEvent(typeof(DownloadManager).Name, LogLevel.Debug, "Downloading segment : " + Convert.ToString(i));
+                    log.LogEvent(typeof(DownloadManager).Name, LogLevel.Debug, "Downloading segment : " + i);
                     // Checked before each segment so a stop requested between segments skips the
                     // remaining ranges without another request.
                     if (stopDownload)
@@ -165,7 +165,7 @@ namespace DownloadManager
                 _segments.Add(seg);
             }
 
-            log.LogEvent(typeof(DownloadManager).Name, LogLevel.Debug, "Number of segment : " + Convert.ToString(_segments.Count));
+            log.LogEvent(typeof(DownloadManager).Name, LogLevel.Debug, "Number of segment : " + _segments.Count);
         }
     }
 }
