@@ -1,7 +1,6 @@
 using Torritix.Services.PHome.Log;
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
 
 namespace DownloadManager
