@@ -18,7 +18,7 @@ namespace DownloadManager
         private DownLoader _downLoader;
         private long startPosition;
         private long endPosition;
-        public delegate void Notify(int pecentage);
+        public delegate void Notify(int percentage);
         public event Notify Progress;
         private bool stop;
 
